@@ -216,12 +216,12 @@ namespace JinxIt
             Log($"Jinx = item {jinx.ItemID} ({jinx.GetType().Name})");
             SaveIcon(jinx.ItemIcon);
 
-            var every = new List<AddStatusEffectRandom>();
+            var randomEffects = new List<AddStatusEffectRandom>();
             foreach (ShootProjectile shoot in jinx.GetComponentsInChildren<ShootProjectile>(true))
             {
                 if (shoot.BaseProjectile != null)
                 {
-                    every.AddRange(shoot.BaseProjectile.GetComponentsInChildren<AddStatusEffectRandom>(true));
+                    randomEffects.AddRange(shoot.BaseProjectile.GetComponentsInChildren<AddStatusEffectRandom>(true));
                 }
             }
             foreach (AddStatusEffectRandom found in Resources.FindObjectsOfTypeAll<AddStatusEffectRandom>())
@@ -230,13 +230,13 @@ namespace JinxIt
                     + $"ForceID {found.ForceID}, chances {found.BaseChancesToContract}, "
                     + $"statuses {string.Join(", ", found.Statuses.Select(s => s == null ? "null" : s.IdentifierName + " [" + s.EffectFamily?.Name + "]"))}");
             }
-            if (every.Count == 0)
+            if (randomEffects.Count == 0)
             {
                 Fail("no AddStatusEffectRandom on Jinx's projectile");
                 yield break;
             }
             // Only the first random-status effect found on the projectiles is tested.
-            AddStatusEffectRandom effect = every[0];
+            AddStatusEffectRandom effect = randomEffects[0];
             StatusEffect[] hexes = effect.Statuses;
             StatusEffectManager statuses = character.StatusEffectMngr;
 
@@ -283,12 +283,12 @@ namespace JinxIt
 
                     // With none or all on the target every hex may come up; otherwise only
                     // those the target lacks.
-                    bool fewVictims = on == 0 || on == hexes.Length;
+                    bool everyHexMayLand = on == 0 || on == hexes.Length;
                     for (int i = 0; i < hexes.Length && problem == null; i++)
                     {
                         // With 400 draws, any hex that may land is expected at least once; this is
                         // a statistical check, not a proof.
-                        bool expected = fewVictims || !present.Contains(i);
+                        bool expected = everyHexMayLand || !present.Contains(i);
                         if (expected && landed[i] == 0)
                         {
                             problem = $"{hexes[i].IdentifierName} never drawn with {on} hexes on the target";
